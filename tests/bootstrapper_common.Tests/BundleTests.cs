@@ -4,7 +4,6 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Windows.Forms;
-using UWDBootstrapper_Common;
 using UWDBootstrapper_Common.Localization;
 using Xunit;
 

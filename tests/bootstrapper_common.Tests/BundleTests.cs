@@ -51,11 +51,16 @@ namespace UWDBootstrapper_Common.Tests
             return path;
         }
 
-        private static UWDBundleDefinition ParseChanged(string oldText, string newText)
+        private static string WriteChangedBundle(string oldText, string newText)
         {
             string xml = File.ReadAllText(BundleFixture.BundleXml);
             Assert.Contains(oldText, xml);
-            return new UWDBundleDefinition(WriteTemp(xml.Replace(oldText, newText)), BundleFixture.Data);
+            return WriteTemp(xml.Replace(oldText, newText));
+        }
+
+        private static UWDBundleDefinition ParseChanged(string oldText, string newText)
+        {
+            return new UWDBundleDefinition(WriteChangedBundle(oldText, newText), BundleFixture.Data);
         }
 
         private static string CaptureTrace(Action action)
@@ -142,10 +147,9 @@ namespace UWDBootstrapper_Common.Tests
         [Fact]
         public void LoadConfigurationWithoutLocalizationOrDefaultFileThrows()
         {
-            string xml = File.ReadAllText(BundleFixture.BundleXml);
             Assert.Throws<ArgumentNullException>(() => m_loc.LoadConfiguration(WriteTemp("<UWDBundleDefinition />"), BundleFixture.Data));
             Assert.Throws<ApplicationException>(() => m_loc.LoadConfiguration(
-                WriteTemp(xml.Replace("\"en-us.wxl\"", "\"missing.wxl\"")), BundleFixture.Data));
+                WriteChangedBundle("\"en-us.wxl\"", "\"missing.wxl\""), BundleFixture.Data));
         }
 
         [Fact]

@@ -211,7 +211,7 @@ namespace UWDBootstrapper_Common.Tests
             string log = CaptureTrace(() => Assert.Equal("Designer and tools", locale.GetString("DesignerName")));
             Assert.True(locale.IsLoaded);
             Assert.Equal("UWD", locale.GetString("Product"));
-            Assert.StartsWith("Error: ", log);
+            Assert.Equal("", log);
         }
 
         [Fact]

@@ -402,7 +402,7 @@ namespace UWDBootstrapper_Common.Localization
             {
                 m_localStrings[sId] = sValue;
             }
-            else
+            else if (!m_localStrings.ContainsKey(sId))
             {
                 m_localStrings.Add(sId, sValue);
             }
@@ -414,7 +414,7 @@ namespace UWDBootstrapper_Common.Localization
             {
                 m_localStrings[sId] = sValue;
             }
-            else
+            else if (!m_localStrings.ContainsKey(sId))
             {
                 m_localStrings.Add(sId, sValue);
             }
@@ -471,7 +471,7 @@ namespace UWDBootstrapper_Common.Localization
                             string val = nodeString.InnerText;
                             val = val.Replace('&', '_');
 
-                            // override: later added item always overrides
+                            // override: later added item overrides, unless the earlier one is not overridable
                             AddString(sId, val);
 
                             XmlNode nodeOverride = nodeString.Attributes["Overridable"];

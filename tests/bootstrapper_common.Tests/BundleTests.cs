@@ -137,9 +137,9 @@ namespace UWDBootstrapper_Common.Tests
             m_loc.Locale = "en-us";
             Assert.Equal("Designer and tools", m_loc.GetString("DesignerName"));
             m_loc.Locale = "zh-TW";
-            Assert.Equal("zh-hant", m_loc.LocaleId);
+            Assert.Equal("zh-Hant", m_loc.LocaleId);
             m_loc.Locale = "zh-HK";
-            Assert.Equal("zh-hant", m_loc.LocaleId);
+            Assert.Equal("zh-Hant", m_loc.LocaleId);
             m_loc.Locale = "ar";
             Assert.Equal("ar-sa", m_loc.LocaleId);
         }
@@ -157,10 +157,10 @@ namespace UWDBootstrapper_Common.Tests
         {
             m_loc.Locale = "zh-Hant";
             Assert.Equal("zh-Hant", m_loc.Locale);
-            Assert.Equal("zh-hant", m_loc.LocaleId);
+            Assert.Equal("zh-Hant", m_loc.LocaleId);
             m_loc.Locale = "zh-SG";
             Assert.Equal("zh-SG", m_loc.Locale);
-            Assert.Equal("zh-hans", m_loc.LocaleId);
+            Assert.Equal("zh-Hans", m_loc.LocaleId);
             m_loc.Locale = "fr-FR";
             Assert.Equal("en-us", m_loc.Locale);
             Assert.Equal("en-us", m_loc.LocaleId);

@@ -170,7 +170,7 @@ namespace UWDBootstrapper_Common.Localization
                     }
                 }
                 m_defaultLocale.LoadTable();
-                m_locales.Add(m_defaultLcid, m_defaultLocale);
+                m_locales.Add(m_defaultLcid.ToLower(), m_defaultLocale);
             }
             else
             {
@@ -214,7 +214,7 @@ namespace UWDBootstrapper_Common.Localization
                             }
                         }
 
-                        m_locales.Add(lcId, newLocale);
+                        m_locales.Add(lcId.ToLower(), newLocale);
 
                         // this sub-lang of zh-cht is always resolved to zh-cht
                         if (string.Compare(lcId.ToLower(), "zh-hant") == 0)

@@ -122,7 +122,7 @@ namespace UWDBootstrapper_Common
                 sfdef.Id = nodeFeatureDef.Attributes["Id"].InnerText;
                 sfdef.Name = WxlLocalization.Instance.GetString(nodeFeatureDef.Attributes["Name"].InnerText);
                 sfdef.SourcePath = nodeFeatureDef.Attributes["SourcePath"].InnerText;
-                sfdef.IsExtension = (bool)System.Boolean.Parse(nodeFeatureDef.Attributes["Extension"].InnerText);
+                sfdef.IsExtension = System.Boolean.Parse(nodeFeatureDef.Attributes["Extension"].InnerText);
 
                 sfdef.Files = new HashSet<string>();
                 var files = nodeFeatureDef.SelectNodes("File");
@@ -155,7 +155,7 @@ namespace UWDBootstrapper_Common
                     var burnVariable = new CustomBurnVariable();
                     burnVariable.Name = node.Attributes["Name"].InnerText;
                     burnVariable.Value = node.Attributes["Value"].InnerText;
-                    burnVariable.Localization = (bool)System.Boolean.Parse(node.Attributes["Localization"].InnerText);
+                    burnVariable.Localization = System.Boolean.Parse(node.Attributes["Localization"].InnerText);
                     CustomBurnVariables.Add(burnVariable);
                 }
             }

@@ -164,10 +164,10 @@ namespace UWDBootstrapper_Common
         private void GetFeatures(Dictionary<string, string> features, XmlNode node, string arch)
         {
             var featureNodes = node.SelectNodes("SelectableFeature");
-            foreach (XmlNode node2 in featureNodes)
+            foreach (XmlNode featureNode in featureNodes)
             {
                 // Add selectable feature to map
-                string fId = node2.Attributes["Id"].InnerText;
+                string fId = featureNode.Attributes["Id"].InnerText;
                 if (!SelectableFeatures.ContainsKey(fId))
                 {
                     throw new System.Exception("SelectableFeatures doesn't contain the feature \"" + fId + "\"");
@@ -201,10 +201,10 @@ namespace UWDBootstrapper_Common
                 else
                 {
                     features = new Dictionary<string, string>();
-                    foreach (XmlNode node1 in archs)
+                    foreach (XmlNode archNode in archs)
                     {
-                        string archName = node1.Attributes["Name"].InnerText;
-                        GetFeatures(features, node1, archName);
+                        string archName = archNode.Attributes["Name"].InnerText;
+                        GetFeatures(features, archNode, archName);
                     }
                 }
 

@@ -477,22 +477,22 @@ namespace UWDBootstrapper_Common.Localization
                             XmlNode nodeOverride = nodeString.Attributes["Overridable"];
                             if (nodeOverride != null)
                             {
-                                var oa = true;
-                                var oaVal = nodeOverride.Value;
-                                if (string.Compare(oaVal, "true", true) == 0 ||
-                                    string.Compare(oaVal, "yes", true) == 0 ||
-                                    string.Compare(oaVal, "1", true) == 0)
+                                var overridable = true;
+                                var overridableValue = nodeOverride.Value;
+                                if (string.Compare(overridableValue, "true", true) == 0 ||
+                                    string.Compare(overridableValue, "yes", true) == 0 ||
+                                    string.Compare(overridableValue, "1", true) == 0)
                                 {
-                                    oa = true;
+                                    overridable = true;
                                 }
-                                else if (string.Compare(oaVal, "false", true) == 0 ||
-                                          string.Compare(oaVal, "no", true) == 0 ||
-                                          string.Compare(oaVal, "0", true) == 0)
+                                else if (string.Compare(overridableValue, "false", true) == 0 ||
+                                          string.Compare(overridableValue, "no", true) == 0 ||
+                                          string.Compare(overridableValue, "0", true) == 0)
                                 {
-                                    oa = false;
+                                    overridable = false;
                                 }
 
-                                SetOverrideState(sId, oa);
+                                SetOverrideState(sId, overridable);
                             }
                         }
                     }

@@ -506,8 +506,7 @@ namespace UWDBootstrapper_Common.Localization
             try
             {
                 sr = new StreamReader(Path);
-                var res = sr.ReadToEnd();
-                this.LoadXml(res);
+                this.LoadXml(sr.ReadToEnd());
                 sr.Close();
             }
             catch (Exception exc)
